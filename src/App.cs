@@ -198,7 +198,7 @@ public partial class App : Application
             {
                 _stoppedSaid = true;
                 _tray?.ShowBalloonTip(15000, "Summon has stopped",
-                    Licensing.Status.State == Mint.Client.LicenceState.Expired
+                    Licensing.Status.State == Mint.Client.LicenceState.TrialEnded
                         ? $"The 14-day trial has ended. {Index.S.Hotkey} is back with Windows. Open Summon to enter a licence key."
                         : "This PC's licence needs attention. Open Summon to sort it out.",
                     Forms.ToolTipIcon.Warning);

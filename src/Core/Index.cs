@@ -744,7 +744,7 @@ public sealed class Index : IDisposable
         var closing = Launcher.CloseRequest(q);
         if (closing != null)
         {
-            var closed = Launcher.CloseCandidates(closing.Value.Word, closing.Value.Words, windows);
+            var closed = Launcher.CloseCandidates(closing.Value.Verb, closing.Value.Name, windows);
             // A close request with no matching window falls through to the normal search.
             if (closed.Count > 0) return closed;
         }
@@ -754,7 +754,7 @@ public sealed class Index : IDisposable
         if (s.Calculator && Calc.TryEval(q) is { } value)
             results.Add(new Item { Kind = Kind.Calc, Name = "= " + Calc.Format(value, true), Sub = "Enter copies the answer", Target = Calc.Format(value, false), Glyph = "\uE8EF" });
         else if (s.Calculator && Units.TryConvert(q) is { } conv)
-            results.Add(new Item { Kind = Kind.Unit, Name = conv.Result, Sub = "Enter copies the answer", Target = Calc.Format(conv.Value, false), Glyph = "\uE8EF" });
+            results.Add(new Item { Kind = Kind.Unit, Name = conv.Line, Sub = "Enter copies the answer", Target = Calc.Format(conv.Value, false), Glyph = "\uE8EF" });
 
         // A keyword followed by words searches the web with them, and a custom
         // command's name followed by words runs that command with them.

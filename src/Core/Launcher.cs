@@ -223,7 +223,7 @@ public static partial class Launcher
         s.StartsWith("https://", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The keyboard verbs that apply to this row (the first is the default for Enter).</summary>
-    public static List<(string Action, string Sub, string Hint)> Actions(Item it, bool pinned)
+    public static List<(string Id, string Label, string Sub)> Actions(Item it, bool pinned)
     {
         var list = new List<(string, string, string)>();
         var path = PathOf(it);
