@@ -16,7 +16,6 @@ public sealed class MainWindow : Window
     readonly Dictionary<string, TextBlock> _links = new();
     readonly ContentControl _host = new();
     readonly StackPanel _export;
-    string _current = "";
 
     /// <summary>Set by App.Quit; until then closing only hides the window.</summary>
     public bool Quitting;
@@ -76,7 +75,6 @@ public sealed class MainWindow : Window
     public void Go(string key)
     {
         if (!_pages.TryGetValue(key, out var page)) return;
-        _current = key;
         _host.Content = page;
         foreach (var (k, link) in _links) link.Foreground = k == key ? Kit.Accent : Kit.Dim;
         page.Shown();
@@ -88,7 +86,7 @@ public sealed class MainWindow : Window
         var full = Licensing.Full;
         foreach (var (key, link) in _links) link.Visibility = full || key == "Licence" ? Visibility.Visible : Visibility.Collapsed;
         _export.Visibility = full ? Visibility.Collapsed : Visibility.Visible;
-        if (!full && _current != "Licence") Go("Licence");
+        if (!full && _host.Content is not LicencePage) Go("Licence");
     }
 
     /// <summary>Refreshes the figures under an open page without rebuilding it, so typing there is kept.</summary>
