@@ -1,7 +1,7 @@
 using Summon.Core;
 using Xunit;
 
-// SUMMON_DATA and the XDG folders are process-wide, so the tests run one at a time.
+// SUMMON_DATA and the browser folders are process-wide, so the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Summon.Tests;

@@ -18,12 +18,11 @@ public class SourcesTests
     [Fact]
     public void Bookmarks_from_Chrome_profiles_and_Firefox_places()
     {
-        // On Linux .NET finds LocalApplicationData and ApplicationData through these two.
-        var data = Fresh.Folder();
-        var config = Fresh.Folder();
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", data);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        var chrome = Path.Combine(data, "Google", "Chrome", "User Data");
+        var chrome = Fresh.Folder();
+        var firefox = Fresh.Folder();
+        Environment.SetEnvironmentVariable("SUMMON_DEV_CHROME", chrome);
+        Environment.SetEnvironmentVariable("SUMMON_DEV_EDGE", Fresh.Folder());
+        Environment.SetEnvironmentVariable("SUMMON_DEV_FIREFOX", firefox);
         Write(Path.Combine(chrome, "Default", "Bookmarks"), $$"""
             { "roots": { "bookmark_bar": { "type": "folder", "children": [
                 {{Url("Cats", "https://www.cats.example/")}},
@@ -32,7 +31,7 @@ public class SourcesTests
         Write(Path.Combine(chrome, "Profile 2", "Bookmarks"), $$"""{ "roots": { "other": { "children": [ {{Url("Cats again", "https://www.cats.example/")}}, {{Url("", "https://two.example/")}} ] } } }""");
         Write(Path.Combine(chrome, "System Profile", "Bookmarks"), $$"""{ "roots": { "other": { "children": [ {{Url("System", "https://system.example/")}} ] } } }""");
 
-        var places = Path.Combine(config, "Mozilla", "Firefox", "Profiles", "abc.default", "places.sqlite");
+        var places = Path.Combine(firefox, "abc.default", "places.sqlite");
         Directory.CreateDirectory(Path.GetDirectoryName(places)!);
         using (var con = new SqliteConnection($"Data Source={places};Pooling=False"))
         {

@@ -499,9 +499,9 @@ public static class Sources
         return list;
     }
 
-    /// <summary>Where each browser keeps its profiles.</summary>
+    /// <summary>Where each browser keeps its profiles; a development copy names its own folder in <paramref name="dev"/>.</summary>
     static string Profiles(string dev, Environment.SpecialFolder root, string path)
-        => IO.Path.Combine(Environment.GetFolderPath(root), path);
+        => Environment.GetEnvironmentVariable(dev) is { Length: > 0 } own ? own : IO.Path.Combine(Environment.GetFolderPath(root), path);
 
     // Written with '/' and converted to the native separator.
     public static string ChromeDir => Profiles("SUMMON_DEV_CHROME", Environment.SpecialFolder.LocalApplicationData, @"Google/Chrome/User Data".Replace('/', IO.Path.DirectorySeparatorChar));
