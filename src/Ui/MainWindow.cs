@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using Microsoft.Win32;
 
 namespace Summon.Ui;
 
@@ -11,7 +10,8 @@ public sealed class MainWindow : Window
 {
     readonly Dictionary<string, PageBase> _pages = new()
     {
-        ["General"] = new GeneralPage(), ["Sources"] = new SourcesPage(), ["Licence"] = new LicencePage(),
+        ["General"] = new GeneralPage(), ["Sources"] = new SourcesPage(), ["Items"] = new ItemsPage(), ["Usage"] = new UsagePage(),
+        ["Licence"] = new LicencePage(),
     };
     readonly Dictionary<string, TextBlock> _links = new();
     readonly ContentControl _host = new();
@@ -48,11 +48,7 @@ public sealed class MainWindow : Window
         var note = Kit.T("", 12.5, Kit.Good);
         _export = Kit.Stack(8,
             Kit.T("Your aliases, quick links and custom commands can be saved to a file.", 13, Kit.Dim, wrap: true),
-            Kit.Line2(Kit.Btn("Export my items…", () =>
-            {
-                var dlg = new SaveFileDialog { FileName = "Summon export.json", Filter = "Summon export (*.json)|*.json" };
-                if (dlg.ShowDialog(this) == true) Kit.Say(note, $"{App.Data.WriteExport(dlg.FileName)} entries written.");
-            }), note));
+            Kit.Line2(ItemsPage.ExportButton(note), note));
         _export.Margin = new Thickness(0, 14, 0, 0);
 
         var scroll = new ScrollViewer
