@@ -366,9 +366,13 @@ public partial class App : Application
             }
         }
         catch (Exception ex) { Log.Write("Screenshots: " + ex); }
-        // Runs after both success and failure, so a screenshot run always ends the process.
-        Index.Stop();
-        Shutdown();
+        // Runs after success, failure and the early return alike, so a screenshot run always ends
+        // the process.
+        finally
+        {
+            Index.Stop();
+            Shutdown();
+        }
     }
 
     static void Save(System.Windows.Media.Imaging.BitmapSource bmp, string file)

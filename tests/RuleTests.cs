@@ -20,6 +20,7 @@ public class RuleTests
     [InlineData("hello")]
     [InlineData("sqrt(-1)")]
     [InlineData("1,2+3")]
+    [InlineData("round(1234, -2)")]
     public void Calc_refuses(string text) => Assert.Null(Calc.TryEval(text));
 
     [Theory]

@@ -74,6 +74,8 @@ public sealed class Calc
         }
         catch (FormatException) { return null; }
         catch (InsufficientExecutionStackException) { return null; }
+        // Math.Round takes 0 to 15 digits, so round(1234, -2) is refused rather than thrown.
+        catch (ArgumentOutOfRangeException) { return null; }
     }
 
     // Rounds to ten significant digits for display.
@@ -85,7 +87,7 @@ public sealed class Calc
         // Keeps ten significant digits. For 1234.56789012 the log is 3, so it rounds to 6
         // decimals: 1234.56789.
         var r = Math.Round(v, Math.Clamp(9 - (int)Math.Floor(Math.Log10(a)), 0, 15), MidpointRounding.AwayFromZero);
-        return r.ToString(grouped ? "#,0.##############" : "0.##############", CultureInfo.InvariantCulture);
+        return r.ToString(grouped ? "#,0.###############" : "0.###############", CultureInfo.InvariantCulture);
     }
 
     private void Space() { while (_p < _s.Length && _s[_p] is ' ' or '\t') _p++; }

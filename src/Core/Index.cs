@@ -68,8 +68,12 @@ public sealed class Index : IDisposable
         // lists, so launching and rebuilding while the user is already searching
         // use the same ranking quickly. Quick links must be loaded before that
         // snapshot, or their learned order would wait for the full refresh.
+        var previous = _worker;
         _worker = new Thread(() =>
         {
+            // A worker from before a Stop may still be finishing a refresh. It ends first, so the
+            // two never change the same lists at once.
+            previous?.Join();
             // Background mode lowers this thread's I/O and memory priority as well,
             // so crawling stays behind what the user is doing on a busy machine.
             Native.SetThreadPriority(Native.GetCurrentThread(), ThreadModeBackgroundBegin);

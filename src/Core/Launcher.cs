@@ -346,7 +346,7 @@ public static partial class Launcher
             Kind.System => SystemCommand(it.Target),
             Kind.QuickLink => IsWeb(it.Target)
                 ? OpenWeb(it.Target)
-                : Shell(Environment.ExpandEnvironmentVariables(it.Target), it.Args, dir: Path.GetDirectoryName(it.Target) ?? ""),
+                : Shell(Environment.ExpandEnvironmentVariables(it.Target), it.Args, dir: Path.GetDirectoryName(Environment.ExpandEnvironmentVariables(it.Target)) ?? ""),
             Kind.Custom => RunProgram(it.Target, it.Args),
             Kind.Calc or Kind.Unit => Copy(it.Target, "Copied " + it.Target),
             Kind.Run => RunLine(it.Target, admin: false),
@@ -425,8 +425,10 @@ public static partial class Launcher
             if (on_path == null || !IsWindowed(on_path))
             {
                 // A command word, unquoted, or a program with no window: hand the line to cmd, which
-                // resolves every shell command and reports every error itself.
-                psi = new ProcessStartInfo("cmd.exe", $"/k {line}")
+                // resolves every shell command and reports every error itself. /s with the line in
+                // one more pair of quotes makes cmd strip only that pair, so quotes typed in the
+                // line stay as they were.
+                psi = new ProcessStartInfo("cmd.exe", $"/s /k \"{line}\"")
                 {
                     UseShellExecute = true,
                     WorkingDirectory = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile)
@@ -571,7 +573,7 @@ public static partial class Launcher
 
     /// <summary>True when the text starts the way a typed path does: a drive, a share, ~, %VAR% or a quote.</summary>
     public static bool LooksLikePath(string t) =>
-        t.Length >= 2 &&
+        (t.Length >= 2 || t == "~") &&
         ((char.IsAsciiLetter(t[0]) && t[1] == ':') ||
          t.StartsWith(@"\\") || t.StartsWith(@"~\") || t.StartsWith("~/") || t == "~" ||
          (t[0] == '%' && t.IndexOf('%', 1) > 1) ||

@@ -656,11 +656,9 @@ public sealed class BarWindow : Window
         if (go is null) { BackToResults(); return; }
 
         string typed = _input.Text;
-        // The prompt has run its course; everything from here is the outcome of the original ask.
-        _mode = Mode.Results;
-        _confirmGo = null;
-        _input.IsReadOnly = false;
-        _items = _resultItems;
+        // The prompt has run its course; everything from here is the outcome of the original ask,
+        // shown with the asked-about result selected again.
+        BackToResults();
         // "open" lets a confirmed action be recorded as a use, together with the text typed before
         // the prompt.
         Finish(go(), subject, typed, "open");
@@ -685,9 +683,8 @@ public sealed class BarWindow : Window
             // In the action menu each row's Target holds the action id, applied to the item the
             // menu was opened for.
             action = it.Target;
-            _mode = Mode.Results;
-            _input.IsReadOnly = false;
-            _items = _resultItems;
+            // Back to the results with the subject selected again, not the menu row's index.
+            BackToResults();
         }
         if (action == "secondary") action = SecondaryFor(subject);
         // "none" only refreshes, so the list restored from the action menu is redrawn.
