@@ -214,7 +214,7 @@ public static partial class Launcher
         Kind.App => it.IsPackaged ? "" : it.Args.Length > 0 ? it.Args : it.Target,
         Kind.File or Kind.Folder or Kind.Path => it.Target,
         Kind.Window => it.Target,
-        Kind.QuickLink => IsWeb(it.Target) ? "" : it.Target,
+        Kind.QuickLink => IsWeb(it.Target) ? "" : Environment.ExpandEnvironmentVariables(it.Target),
         _ => ""
     };
 
@@ -346,7 +346,7 @@ public static partial class Launcher
             Kind.System => SystemCommand(it.Target),
             Kind.QuickLink => IsWeb(it.Target)
                 ? OpenWeb(it.Target)
-                : Shell(Environment.ExpandEnvironmentVariables(it.Target), it.Args, dir: Path.GetDirectoryName(Environment.ExpandEnvironmentVariables(it.Target)) ?? ""),
+                : Shell(path, it.Args, dir: Path.GetDirectoryName(path) ?? ""),
             Kind.Custom => RunProgram(it.Target, it.Args),
             Kind.Calc or Kind.Unit => Copy(it.Target, "Copied " + it.Target),
             Kind.Run => RunLine(it.Target, admin: false),
