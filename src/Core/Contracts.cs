@@ -97,7 +97,7 @@ public static partial class Matcher
             Text = string.Join(' ', typed.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries));
             Mask = MaskOf(Text);
             Words = Text.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-            WordMasks = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(Words, MaskOf));
+            WordMasks = Words.Select(MaskOf).ToArray();
         }
     }
 
@@ -257,8 +257,7 @@ public static partial class Matcher
         if (best > limit) return 0;
         // Each edit costs 60 and a match past the first word costs 20 more: one typo in a later
         // word gives 440.
-        int score = 520 - 60 * best - (at > 0 ? 20 : 0);
-        return score;
+        return 520 - 60 * best - (at > 0 ? 20 : 0);
     }
 
 }

@@ -202,17 +202,16 @@ public sealed class Db : IDisposable
         var folders = new Dictionary<string, string>();
         return Rows("SELECT key, kind, name, sub, target, args, icon, keywords, tag, source FROM items", r =>
         {
-            var keys = r.GetString(7);
             var it = new Item
             {
                 Key = r.GetString(0),
-                Kind = (Kind)(byte)r.GetInt32(1),
+                Kind = (Kind)r.GetInt32(1),
                 Name = r.GetString(2),
                 Sub = r.GetString(3),
                 Target = r.GetString(4),
                 Args = r.GetString(5),
                 IconRef = r.GetString(6),
-                Keywords = keys,
+                Keywords = r.GetString(7),
                 Tag = string.Intern(r.GetString(8)),
                 Source = string.Intern(r.GetString(9)),
             };
@@ -271,9 +270,9 @@ public sealed class Db : IDisposable
     // ---- usage ----------------------------------------------------------------------
 
     public Dictionary<string, (int Uses, long Last)> LoadUsage() =>
-        Rows("SELECT key, uses, last FROM usage", r => (r.GetString(0), r.GetInt32(1), r.GetInt64(2)))
-            .GroupBy(x => x.Item1, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => (Uses: g.Sum(x => x.Item2), Last: g.Max(x => x.Item3)), StringComparer.OrdinalIgnoreCase);
+        Rows("SELECT key, uses, last FROM usage", r => (Key: r.GetString(0), Uses: r.GetInt32(1), Last: r.GetInt64(2)))
+            .GroupBy(x => x.Key, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => (Uses: g.Sum(x => x.Uses), Last: g.Max(x => x.Last)), StringComparer.OrdinalIgnoreCase);
 
     public List<(string Query, string Key, int Count)> LoadPicks() =>
         Rows("SELECT query, key, count FROM picks", r => (r.GetString(0), r.GetString(1), r.GetInt32(2)));
@@ -316,7 +315,7 @@ public sealed class Db : IDisposable
 
     public List<(string Name, Kind Kind, int Uses, long Last)> TopUsed(int n) =>
         Rows("SELECT name, kind, uses, last FROM usage ORDER BY uses DESC, last DESC LIMIT $n",
-            r => (r.GetString(0), (Kind)(byte)r.GetInt32(1), r.GetInt32(2), r.GetInt64(3)), ("$n", n));
+            r => (r.GetString(0), (Kind)r.GetInt32(1), r.GetInt32(2), r.GetInt64(3)), ("$n", n));
 
     public List<string> RecentKeys(int n) => Rows("SELECT key FROM usage ORDER BY last DESC LIMIT $n", r => r.GetString(0), ("$n", n));
 
@@ -347,7 +346,7 @@ public sealed class Db : IDisposable
     }
 
     public List<(Kind Kind, int Count)> LaunchesByKind() =>
-        Rows("SELECT kind, COUNT(*) FROM launches GROUP BY kind ORDER BY 2 DESC", r => ((Kind)(byte)r.GetInt32(0), r.GetInt32(1)));
+        Rows("SELECT kind, COUNT(*) FROM launches GROUP BY kind ORDER BY 2 DESC", r => ((Kind)r.GetInt32(0), r.GetInt32(1)));
 
     // ---- interpreters ---------------------------------------------------------------
 
@@ -448,10 +447,10 @@ public sealed class Db : IDisposable
                 SaveQuickLink(q);
                 n++;
             }
-            var have2 = Commands();
+            var haveCommands = Commands();
             foreach (var c in e.Commands.Where(p => p.Name.Trim() != "" && p.Program != ""))
             {
-                c.Id = have2.FirstOrDefault(x => x.Name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))?.Id ?? 0;
+                c.Id = haveCommands.FirstOrDefault(x => x.Name.Equals(c.Name, StringComparison.OrdinalIgnoreCase))?.Id ?? 0;
                 SaveCommand(c);
                 n++;
             }

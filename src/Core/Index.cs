@@ -28,7 +28,7 @@ public sealed class Index : IDisposable
     private readonly Dictionary<string, Item> _files = new(StringComparer.OrdinalIgnoreCase);
     private Item[] _fileArr = Array.Empty<Item>();
 
-    private readonly object _u = new();
+    private readonly object _usageLock = new();
     private Dictionary<string, (int Uses, long Last)> _usage = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, Dictionary<string, int>> _picks = new();
     private Dictionary<string, Dictionary<string, int>> _picksLonger = new();
@@ -260,7 +260,7 @@ public sealed class Index : IDisposable
         var byKey = new Dictionary<string, Item>(list.Count, StringComparer.OrdinalIgnoreCase);
         // Usage counts are copied onto the items under the lock, so a search reads them without
         // locking.
-        lock (_u)
+        lock (_usageLock)
         {
             foreach (var it in list)
             {
@@ -327,7 +327,7 @@ public sealed class Index : IDisposable
         var p = new Dictionary<string, Dictionary<string, int>>();
         var l = new Dictionary<string, Dictionary<string, int>>();
         foreach (var (q, key, count) in _db.LoadPicks()) AddPick(p, l, q, key, count);
-        lock (_u) { _usage = u; _picks = p; _picksLonger = l; }
+        lock (_usageLock) { _usage = u; _picks = p; _picksLonger = l; }
     }
 
     private static void AddPick(Dictionary<string, Dictionary<string, int>> picks,
@@ -421,7 +421,7 @@ public sealed class Index : IDisposable
     /// read again.</summary>
     private void ApplyFileChanges()
     {
-        var ex = new Sources.Exclusions(S);
+        var excl = new Sources.Exclusions(S);
         var stop = _stop.Token;
         var any = false;
         while (_changes.TryDequeue(out var c))
@@ -434,7 +434,7 @@ public sealed class Index : IDisposable
                 case 'X':
                     Remove(c.Root);
                     var again = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
-                    Sources.Crawl(c.Root, ex, again, stop);
+                    Sources.Crawl(c.Root, excl, again, stop);
                     foreach (var (k, v) in again) _files[k] = v.Prep();
                     any = true;
                     break;
@@ -469,25 +469,25 @@ public sealed class Index : IDisposable
                 var attr = File.GetAttributes(path);
                 // Hidden and system entries and excluded paths are skipped, the same as during a
                 // full crawl.
-                if ((attr & (FileAttributes.Hidden | FileAttributes.System)) != 0 || ex.Inside(root, path)) return;
+                if ((attr & (FileAttributes.Hidden | FileAttributes.System)) != 0 || excl.Inside(root, path)) return;
                 var isFolder = (attr & FileAttributes.Directory) != 0;
                 var name = Path.GetFileName(path.AsSpan());
-                if (isFolder ? ex.Folder(name, path) : ex.Type(name)) return;
+                if (isFolder ? excl.Folder(name, path) : excl.Type(name)) return;
                 // New entries stop being added once 500000 files and folders are held, which
                 // bounds memory.
-                if (_files.Count >= 500000) return;
-                _files[path] = Sources.FileItem(path, isFolder, "files", null).Prep();
+                if (_files.Count >= Sources.MaxFiles) return;
+                _files[path] = Sources.FileItem(path, isFolder).Prep();
                 any = true;
                 // A folder created or moved in arrives as one event, so its contents are crawled
                 // here.
                 if (isFolder)
                 {
                     var more = new Dictionary<string, Item>(StringComparer.OrdinalIgnoreCase);
-                    Sources.Crawl(path, ex, more, stop);
+                    Sources.Crawl(path, excl, more, stop);
                     foreach (var (k, v) in more) _files[k] = v.Prep();
                 }
             }
-            catch (Exception ex2) when (ex2 is IOException or UnauthorizedAccessException) { }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
     }
 
@@ -503,7 +503,7 @@ public sealed class Index : IDisposable
         if (q.Length > 40) q = "";
         if (learn && it.Learned)
         {
-            lock (_u)
+            lock (_usageLock)
             {
                 var u = _usage.GetValueOrDefault(it.Key);
                 _usage[it.Key] = (u.Uses + 1, now);
@@ -519,7 +519,7 @@ public sealed class Index : IDisposable
     public void ClearUsage()
     {
         _db.ClearUsage();
-        lock (_u) { _usage = new(StringComparer.OrdinalIgnoreCase); _picks = new(); _picksLonger = new(); }
+        lock (_usageLock) { _usage = new(StringComparer.OrdinalIgnoreCase); _picks = new(); _picksLonger = new(); }
         if (Running) Post(Snapshot);
     }
 
@@ -547,7 +547,7 @@ public sealed class Index : IDisposable
         if (S.Learning)
         {
             List<string> used;
-            lock (_u)
+            lock (_usageLock)
                 used = _usage.OrderByDescending(u => u.Value.Last)
                              .Take(max + list.Count + 20).Select(u => u.Key).ToList();
             foreach (var key in used)
@@ -583,11 +583,10 @@ public sealed class Index : IDisposable
         var all = _all;
         var learn = S.Learning;
         var now = Fmt.Now;
-        bool anyPicks;
         Dictionary<string, int>? exact;
         Dictionary<string, int>? longer;
         List<(Dictionary<string, int> Picks, int Len)> shorter;
-        lock (_u)
+        lock (_usageLock)
         {
             _picks.TryGetValue(q.Text, out exact);
             _picksLonger.TryGetValue(q.Text, out longer);
@@ -601,7 +600,7 @@ public sealed class Index : IDisposable
             for (var i = 0; i < shorter.Count; i++) shorter[i] = (new(shorter[i].Picks, StringComparer.OrdinalIgnoreCase), shorter[i].Len);
         }
         // Pick bonuses apply only when learning is on and the query has some recorded pick.
-        anyPicks = learn && (exact != null || longer != null || shorter.Count > 0);
+        var anyPicks = learn && (exact != null || longer != null || shorter.Count > 0);
 
         // Two passes: the exact pass decides whether anything here is good enough to
         // trust. Only when it finds nothing strong do we spend the typo allowance.
@@ -612,7 +611,7 @@ public sealed class Index : IDisposable
             if (s == 0) return 0;
             // Score runs inside Parallel.For on large indexes, so the shared counter is raised
             // atomically.
-            if (s >= 600) Interlocked.Increment(ref strong);
+            if (s >= Matcher.Strong) Interlocked.Increment(ref strong);
             s += KindWeight(it);
             if (!learn) return s;
             if (it.Uses > 0)
@@ -713,9 +712,9 @@ public sealed class Index : IDisposable
                 // comparison is ordinal and case sensitive, like the alias dictionary.
                 var bonus = a.Word == q.Text ? 6000 : a.Word.StartsWith(q.Text, StringComparison.Ordinal) ? 1000 : 0;
                 if (bonus == 0 || !byKey.TryGetValue(a.Key, out var target)) continue;
-                var at = hits.FindIndex(h => ReferenceEquals(h.Item1, target));
+                var at = hits.FindIndex(h => ReferenceEquals(h.It, target));
                 // An alias target that was not matched at all enters with its bonus plus 500.
-                if (at >= 0) hits[at] = (target, hits[at].Item2 + bonus);
+                if (at >= 0) hits[at] = (target, hits[at].Score + bonus);
                 else hits.Add((target, bonus + 500));
             }
         }

@@ -413,7 +413,7 @@ public static partial class Launcher
         if (line.Length == 0) return Outcome.Say("Type a command after the >.", false);
 
         var (exe, args) = SplitCommand(line);
-        var on_path = FindProgram(exe);
+        var onPath = FindProgram(exe);
 
         Did(admin ? "run-admin" : "run");
         try
@@ -422,7 +422,7 @@ public static partial class Launcher
             // A program not found by FindProgram includes cmd built-ins such as "dir", which exist
             // only inside cmd. A found console program also goes here so its output stays readable
             // under /k.
-            if (on_path == null || !IsWindowed(on_path))
+            if (onPath == null || !IsWindowed(onPath))
             {
                 // A command word, unquoted, or a program with no window: hand the line to cmd, which
                 // resolves every shell command and reports every error itself. /s with the line in
@@ -435,7 +435,7 @@ public static partial class Launcher
                 };
             }
             else
-                psi = new ProcessStartInfo(on_path, args) { UseShellExecute = true };
+                psi = new ProcessStartInfo(onPath, args) { UseShellExecute = true };
 
             // The runas verb works only with UseShellExecute, which both branches set. Declining
             // the prompt raises Win32Exception 1223, caught below.
@@ -616,7 +616,7 @@ public static partial class Launcher
                 var trimmed = Path.TrimEndingDirectorySeparator(path);
                 // Trimming "C:\\" would leave "C:", so a root keeps its backslash. A root's file
                 // name is empty, so it is labelled as a drive.
-                var item = Sources.FileItem(trimmed.Length > 2 ? trimmed : path, isDir, "path", null);
+                var item = Sources.FileItem(trimmed.Length > 2 ? trimmed : path, isDir, "path");
                 if (item.Name.Length == 0)
                 {
                     item.Name = path;
@@ -650,7 +650,7 @@ public static partial class Launcher
 
                 foreach (var (full, folder, _) in hits.OrderBy(h => h.Rank).ThenByDescending(h => h.IsDir)
                              .ThenBy(h => h.Full, StringComparer.OrdinalIgnoreCase).Take(30))
-                    found.Add(Sources.FileItem(full, folder, "path", null).Prep());
+                    found.Add(Sources.FileItem(full, folder, "path").Prep());
             }
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or ArgumentException or NotSupportedException)

@@ -178,13 +178,13 @@ public static class Sources
     /// </summary>
     static IEnumerable<(string Name, string Aumid)> AppsFolder()
     {
-        var iid_ = typeof(IShellItem).GUID;
-        var iida = typeof(IEnumShellItems).GUID;
+        var shellItemIid = typeof(IShellItem).GUID;
+        var enumIid = typeof(IEnumShellItems).GUID;
         // The bind handler id that asks the folder for an item enumerator.
         var bhid = new Guid("94f60519-2850-4924-aa5a-d15e84868039");
-        if (SHCreateItemFromParsingName(@"shell:AppsFolder", IntPtr.Zero, ref iid_, out var fo) != 0) yield break;
+        if (SHCreateItemFromParsingName(@"shell:AppsFolder", IntPtr.Zero, ref shellItemIid, out var fo) != 0) yield break;
         var folder = (IShellItem)fo;
-        if (folder.BindToHandler(IntPtr.Zero, ref bhid, ref iida, out var eo) != 0) yield break;
+        if (folder.BindToHandler(IntPtr.Zero, ref bhid, ref enumIid, out var eo) != 0) yield break;
         var items = (IEnumShellItems)eo;
         // Items are taken one at a time; the loop ends on any non-zero result or when nothing was
         // fetched.
