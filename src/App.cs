@@ -160,8 +160,7 @@ public partial class App : Application
         // Without a full licence, or while paused, the shortcut is released so the key combination
         // goes back to Windows.
         if (!Licensing.Full || Paused) { Keys.Release(); return; }
-        var word = Index.S.Hotkey;
-        Keys.Take(word, Index.S.DoubleCtrl);
+        Keys.Take(Index.S.Hotkey, Index.S.DoubleCtrl);
         if (Keys.Problem.Length > 0) Log.Write("Shortcut: " + Keys.Problem);
         Me._window?.Tick();
     }
@@ -280,8 +279,7 @@ public partial class App : Application
 
     public static MainWindow SettingsWindow()
     {
-        var app = Me;
-        return app._window ??= new MainWindow();
+        return Me._window ??= new MainWindow();
     }
 
     void AskAlias(Item it)
@@ -289,7 +287,7 @@ public partial class App : Application
         Bar.WithDialog(() => new AliasDialog(it, word =>
         {
             Data.SetAlias(new Alias { Word = word, Key = it.Key, Name = it.Name });
-            Index.ReloadMine(true);
+            Index.ReloadMine();
         }).Show());
     }
 
@@ -322,8 +320,8 @@ public partial class App : Application
         Keys.Dispose();
         Index.Stop();
         if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
-        // Quitting is set before Close, presumably so the window's own close handling does not
-        // just hide it. Without it, shutdown could leave the window alive.
+        // Quitting is set before Close, so the window's own close handling does not just hide it.
+        // Without it, shutdown could leave the window alive.
         if (_window is not null) { _window.Quitting = true; _window.Close(); }
         Bar.Quitting = true; Bar.Close();
         Shutdown();

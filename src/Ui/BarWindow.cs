@@ -162,13 +162,13 @@ public sealed class BarWindow : Window
     /// <summary>Rebuild the rows after the bar width or result count has changed in the settings.</summary>
     public void Rebuild()
     {
-        var density = _index.S;
+        var s = _index.S;
         // The 36 added here is the frame's left and right margins (18 + 18), so the bar itself is
         // BarWidth wide.
-        Width = density.BarWidth + 36;
+        Width = s.BarWidth + 36;
         _rowsPanel.Children.Clear();
         _rows.Clear();
-        for (int i = 0; i < density.MaxResults; i++)
+        for (int i = 0; i < s.MaxResults; i++)
         {
             var icon = new Image { Width = 28, Height = 28 };
             RenderOptions.SetBitmapScalingMode(icon, BitmapScalingMode.HighQuality);

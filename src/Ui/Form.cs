@@ -107,15 +107,15 @@ internal static class Form
     /// <summary>A labelled control in the same layout every settings page uses.</summary>
     public static DockPanel Labelled(string label, UIElement control, double labelWidth = 190)
     {
-        var right = Kit.T(label, 13, Kit.Dim);
-        right.Width = labelWidth;
-        right.VerticalAlignment = VerticalAlignment.Center;
+        var caption = Kit.T(label, 13, Kit.Dim);
+        caption.Width = labelWidth;
+        caption.VerticalAlignment = VerticalAlignment.Center;
         // With LastChildFill off, the control keeps its own width instead of stretching to the
         // edge.
         var row = new DockPanel { LastChildFill = false };
         row.Margin = new Thickness(0, 4, 0, 4);
-        DockPanel.SetDock(right, Dock.Left);
-        row.Children.Add(right);
+        DockPanel.SetDock(caption, Dock.Left);
+        row.Children.Add(caption);
         row.Children.Add(control);
         return row;
     }

@@ -47,7 +47,7 @@ public sealed class GeneralPage : PageBase
                 if (s is null) return;
                 var settings = App.Index.S;
                 settings.Hotkey = s;
-                App.Apply(settings, false, false);
+                App.Apply(settings);
             }
             // Escape or a saved shortcut both end capture the same way: the label is reset, the
             // shortcut is registered again, and the page is rebuilt to show it.
@@ -83,7 +83,7 @@ public sealed class GeneralPage : PageBase
             _hotkeyNote,
             Kit.Line2(_change),
             Form.Check("Also open Summon with a double tap of the Ctrl key", s.DoubleCtrl,
-                on => { s.DoubleCtrl = on; App.Apply(s, false, false); App.TakeHotkey(); Build(); }),
+                on => { s.DoubleCtrl = on; App.Apply(s); App.TakeHotkey(); Build(); }),
             Form.Help("Alt+Space normally opens the small window menu (Restore, Move, Size, Close) at the top-left " +
                 "corner of the window in use. That menu is rarely needed, so Summon takes the shortcut over while it " +
                 "runs; the menu stays available by right-clicking a window's title bar. Pausing or quitting Summon " +
@@ -95,14 +95,14 @@ public sealed class GeneralPage : PageBase
         {
             Form.Labelled("Colours", Kit.Pills(new[] { ("Follow Windows", 0), ("Light", 1), ("Dark", 2) },
                 s.Theme == "light" ? 1 : s.Theme == "dark" ? 2 : 0,
-                v => { s.Theme = v == 2 ? "dark" : v == 1 ? "light" : "system"; App.Apply(s, false, true); }), 190),
+                v => { s.Theme = v == 2 ? "dark" : v == 1 ? "light" : "system"; App.Apply(s, look: true); }), 190),
             Form.Labelled("Accent colour", Accents(s), 190),
             Form.Labelled("Bar width", Kit.Pills(new[] { ("Narrow", 600), ("Medium", 720), ("Wide", 860), ("Extra wide", 1000) },
-                Nearest(s.BarWidth, 600, 720, 860, 1000), v => { s.BarWidth = v; App.Apply(s, false, true); }), 190),
+                Nearest(s.BarWidth, 600, 720, 860, 1000), v => { s.BarWidth = v; App.Apply(s, look: true); }), 190),
             Form.Labelled("Results shown", Kit.Pills(new[] { ("6", 6), ("8", 8), ("10", 10), ("12", 12) },
-                Nearest(s.MaxResults, 6, 8, 10, 12), v => { s.MaxResults = v; App.Apply(s, false, true); }), 190),
+                Nearest(s.MaxResults, 6, 8, 10, 12), v => { s.MaxResults = v; App.Apply(s, look: true); }), 190),
             Form.Labelled("Where the bar opens", Kit.Pills(new[] { ("On the screen with the mouse", 1), ("On the main screen", 0) },
-                s.Position == "mouse" ? 1 : 0, v => { s.Position = v == 1 ? "mouse" : "centre"; App.Apply(s, false, false); }), 190),
+                s.Position == "mouse" ? 1 : 0, v => { s.Position = v == 1 ? "mouse" : "centre"; App.Apply(s); }), 190),
         });
 
         Section("Start-up", new UIElement[]
@@ -114,18 +114,18 @@ public sealed class GeneralPage : PageBase
 
         // Second action
         var second = new List<UIElement>();
-        void Sec(string group, string label, (string, string)[] options)
+        void Sec(string group, string label, (string Label, string Action)[] options)
         {
             // A result type with no stored choice counts as "none".
             var cur = s.Secondary.GetValueOrDefault(group, "none");
             var p = new Picker(260);
             // Options are identified by position; a stored value not in the list falls back to the
             // first option, since FindIndex gives -1 and Max turns it into 0.
-            p.SetOptions(options.Select((o, i) => (o.Item1, (long)i)), Math.Max(0, Array.FindIndex(options, o => o.Item2 == cur)));
+            p.SetOptions(options.Select((o, i) => (o.Label, (long)i)), Math.Max(0, Array.FindIndex(options, o => o.Action == cur)));
             p.Picked += v =>
             {
-                s.Secondary[group] = options[(int)v].Item2;
-                App.Apply(s, false, false);
+                s.Secondary[group] = options[(int)v].Action;
+                App.Apply(s);
             };
             second.Add(Form.Labelled(label, p, 190));
         }
@@ -154,7 +154,7 @@ public sealed class GeneralPage : PageBase
             new[] { "Esc, or a click elsewhere", "Close the bar" },
             new[] { "> command", "Run a command line" },
             new[] { "close name  /  end name", "Close a running program's window, or end the program (asks first)" },
-        }, (_, c) => c == 0 ? Kit.Fg : Kit.Dim, "Nothing to show yet.", null, false);
+        }, (_, c) => c == 0 ? Kit.Fg : Kit.Dim);
         Section("Keys", new UIElement[] { keys });
 
         void Section(string title, IEnumerable<UIElement> kids)
@@ -190,7 +190,7 @@ public sealed class GeneralPage : PageBase
             };
             // The page is opened again through navigation so that the selection ring moves to the
             // swatch just clicked.
-            b.MouseLeftButtonUp += delegate { s.Accent = hex; App.Apply(s, false, true); Kit.Navigate?.Invoke("General"); };
+            b.MouseLeftButtonUp += delegate { s.Accent = hex; App.Apply(s, look: true); Kit.Navigate?.Invoke("General"); };
             p.Children.Add(b);
         }
         return p;

@@ -55,7 +55,7 @@ public sealed class SourcesPage : PageBase
 
         var what = new WrapPanel();
         void Tick(WrapPanel into, string text, bool on, Action<bool> set)
-            => into.Children.Add(Form.Check(text, on, v => { set(v); App.Apply(s, true, false); }));
+            => into.Children.Add(Form.Check(text, on, v => { set(v); App.Apply(s, true); }));
         Tick(what, "Apps (Start menu, Store apps, desktop shortcuts)", s.Apps, v => s.Apps = v);
         Tick(what, "Windows settings and Control Panel", s.SettingsPages, v => s.SettingsPages = v);
         Tick(what, "Files and folders", s.Files, v => s.Files = v);
@@ -85,7 +85,7 @@ public sealed class SourcesPage : PageBase
         {
             // Each row's handler captures its own folder string, so Remove takes out that entry.
             s.Folders.Remove(f);
-            App.Apply(s, true, false); Build();
+            App.Apply(s, true); Build();
         }))), "No folders are indexed.");
         Section("Folders to index", new UIElement[]
         {
@@ -96,9 +96,9 @@ public sealed class SourcesPage : PageBase
                     // A folder already in the list is not added again, with case ignored, so
                     // C:\Docs and c:\docs count as the same.
                     if (dlg.ShowDialog() == true && !s.Folders.Contains(dlg.FolderName, StringComparer.OrdinalIgnoreCase))
-                    { s.Folders.Add(dlg.FolderName); App.Apply(s, true, false); Build(); }
+                    { s.Folders.Add(dlg.FolderName); App.Apply(s, true); Build(); }
                 }),
-                Kit.Btn("Back to Desktop, Documents and Downloads", () => { s.Folders = Settings.DefaultFolders(); App.Apply(s, true, false); Build(); }, true)),
+                Kit.Btn("Back to Desktop, Documents and Downloads", () => { s.Folders = Settings.DefaultFolders(); App.Apply(s, true); Build(); }, true)),
             Form.Help("Everything under these folders is indexed by name. Hidden and system files are always left out."),
         });
 
@@ -116,7 +116,7 @@ public sealed class SourcesPage : PageBase
                 // exclusions back to the settings.
                 s.ExcludeFolders = Lines(_exFolders.Text);
                 s.ExcludeTypes = Lines(_exTypes.Text);
-                App.Apply(s, true, false);
+                App.Apply(s, true);
                 Kit.Say(saved, "Saved. The index is being rebuilt.");
             }), saved),
         });

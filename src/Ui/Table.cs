@@ -69,12 +69,10 @@ public sealed class Table : Grid
             // ignored.
             for (int c = 0; c < _cols.Length && c < rows[r].Length; c++)
             {
-                var v = rows[r][c];
-                double s = 12.5;
                 // The colour callback returning null falls back to the default: the first column
                 // uses the foreground brush, the others the dim one.
-                var brush = color?.Invoke(r, c) ?? (c == 0 ? (Brush)Kit.Fg : Kit.Dim);
-                var cell = Kit.T(v, s, brush, wrap: wrap);
+                var brush = color?.Invoke(r, c) ?? (c == 0 ? Kit.Fg : Kit.Dim);
+                var cell = Kit.T(rows[r][c], 12.5, brush, wrap: wrap);
                 // Text must not take hits on clickable rows, or hover and click would miss the hit
                 // border behind it.
                 cell.IsHitTestVisible = click == null;

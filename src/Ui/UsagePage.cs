@@ -36,7 +36,7 @@ public sealed class UsagePage : PageBase
 
         _body.Children.Add(Kit.Stack(24,
             Kit.Titled("Learning", Kit.Stack(10,
-                Form.Check("Learn from what I open", s.Learning, on => { s.Learning = on; App.Apply(s, false, false); }),
+                Form.Check("Learn from what I open", s.Learning, on => { s.Learning = on; App.Apply(s); }),
                 Form.Help("Summon ranks what you open often higher, and remembers which result you chose for what you typed. " +
                     "Launches are counted either way."))),
             Kit.Titled("Launches", Kit.T(figures, 13, wrap: true)),
