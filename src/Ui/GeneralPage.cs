@@ -176,9 +176,9 @@ public sealed class GeneralPage : PageBase
         var p = new WrapPanel();
         foreach (var (name, hex) in Kit.Accents)
         {
-            // An accent entry with an empty hex uses this fixed pink as its swatch, and choosing
-            // it saves the empty string.
-            var c = hex.Length == 0 ? Color.FromRgb(0xF2, 0x64, 0x9B)
+            // An accent entry with an empty hex shows the default accent as its swatch, and
+            // choosing it saves the empty string.
+            var c = hex.Length == 0 ? Kit.DefaultAccent
                 : (Color)ColorConverter.ConvertFromString(hex);
             var sel = string.Equals(s.Accent, hex, StringComparison.OrdinalIgnoreCase);
             var b = new Border

@@ -45,7 +45,6 @@ public sealed class ItemsPage : PageBase
         var db = App.Data;
         Form.Clear(_body);
 
-        static TextBox Box() => new() { FontSize = 13, Padding = new Thickness(4), Background = Kit.Panel, Foreground = Kit.Fg, BorderBrush = Kit.Line };
         static string? Empty(TextBox box, string what) => box.Text.Trim() == "" ? $"Type a {what} first; nothing was saved." : null;
         // A refused entry is only said: nothing is saved and the boxes keep what was typed.
         UIElement Add(TextBlock note, Func<string?> problem, Action save) => Kit.Line2(Kit.Btn("Add", () =>
@@ -56,9 +55,9 @@ public sealed class ItemsPage : PageBase
         Grid Rows<T>(IEnumerable<T> all, Func<T, string[]> columns, Action<T> remove, string empty, params double[] weights)
             => Form.List(weights, all.Select(x => (columns(x), "Remove", (Action)(() => { remove(x); Changed(); }))), empty);
 
-        var (qName, qTarget, qArgs, qNote) = (Box(), Box(), Box(), Kit.T("", 12.5));
-        var (cName, cProgram, cArgs, cNote) = (Box(), Box(), Box(), Kit.T("", 12.5));
-        var (wKeyword, wName, wUrl, wNote) = (Box(), Box(), Box(), Kit.T("", 12.5));
+        var (qName, qTarget, qArgs, qNote) = (Kit.Box(), Kit.Box(), Kit.Box(), Kit.T("", 12.5));
+        var (cName, cProgram, cArgs, cNote) = (Kit.Box(), Kit.Box(), Kit.Box(), Kit.T("", 12.5));
+        var (wKeyword, wName, wUrl, wNote) = (Kit.Box(), Kit.Box(), Kit.Box(), Kit.T("", 12.5));
 
         _body.Children.Add(Kit.Stack(24,
             Kit.Titled("Aliases", Kit.Stack(10,
